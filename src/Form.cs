@@ -88,6 +88,43 @@ namespace Free_Website_Downloader
 
     }
 
+    public enum UrlSource
+    {
+        a,
+        link,
+        source,
+        img
+    }
+
+    public class WebsiteDownloaderInfo
+    {
+        public String URL
+        {
+            get;
+            set;
+        }
+        public String BasePath
+        {
+            get;
+            set;
+        }
+        public int MaxConnection
+        {
+            get;
+            set;
+        }
+        public int Level
+        {
+            get;
+            set;
+        }
+        public int SleepAfterEachVisit
+        {
+            get;
+            set;
+        }
+    }
+
 
     class UrlManager
     {
