@@ -120,5 +120,36 @@ namespace Free_Website_Downloader.Tests
             String page = Path.Combine(Folder, "h", "a", "index.htm");
             Assert.Equal("../b.css", UrlDownloader.GetRelativeLocation(Folder, page, new Uri("http://h/b.css")));
         }
+
+        [Fact]
+        public void DownloadSavesSiteWithLocalLinks()
+        {
+            UrlDownloader.MaxWaitTime = 1000;
+            Download(2, 2);
+            Assert.True(StoppedEvent.WaitOne(30000), "OnStoppedCrawling did not fire " + Log + String.Join(",", Requested));
+
+            String[] files = { "/", "/sub/page.html", "/about.html", "/deep.html", "/style.css", "/js/app.js", "/img/logo.png" };
+            foreach (String file in files)
+            {
+                Assert.True(File.Exists(Saved(file)), file + " was not saved");
+                Assert.Contains(Finished, task => task.FilePath == Saved(file) && task.ThreadID != 0);
+            }
+            Assert.Contains("href=\"index.htm\"", File.ReadAllText(Saved("/about.html")));
+            Assert.Contains("src=\"img/logo.png\"", File.ReadAllText(Saved("/about.html")));
+            Assert.Contains("href=\"about.html\"", File.ReadAllText(Saved("/")));
+            Assert.Contains("href=\"127.0.0.1/index.htm\"", File.ReadAllText(Path.Combine(Folder, "index.htm")));
+
+            Thread.Sleep(500);
+            Assert.Equal(1, StoppedCount);
+        }
+
+        [Fact]
+        public void StopEndsTheDownload()
+        {
+            UrlManager manager = Download(2, 2);
+            manager.Stop();
+            Assert.True(StoppedEvent.WaitOne(5000), "OnStoppedCrawling did not fire");
+            Assert.False(File.Exists(Saved("/deep.html")));
+        }
     }
 }
