@@ -405,7 +405,8 @@ namespace Free_Website_Downloader
                             {
 
                                 HtmlAgilityPack.HtmlDocument HtmlDoc = new HtmlAgilityPack.HtmlDocument();
-                                HtmlDoc.Load(response.GetResponseStream());
+                                using (Stream stream = response.GetResponseStream())
+                                    HtmlDoc.Load(stream);
                                 if (HtmlDoc.DocumentNode != null)
                                 {
                                     List<CrawlTask> newTasks = new List<CrawlTask>();

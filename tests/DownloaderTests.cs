@@ -151,5 +151,29 @@ namespace Free_Website_Downloader.Tests
             Assert.True(StoppedEvent.WaitOne(5000), "OnStoppedCrawling did not fire");
             Assert.False(File.Exists(Saved("/deep.html")));
         }
+
+        [Fact]
+        public void DepthLimitSavedResourcesAndBrokenLinks()
+        {
+            UrlDownloader.MaxWaitTime = 1000;
+            String logo = Saved("/img/logo.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(logo));
+            File.WriteAllText(logo, "saved before");
+
+            Download(1, 1);
+            Assert.True(StoppedEvent.WaitOne(30000), "OnStoppedCrawling did not fire " + Log + String.Join(",", Requested));
+
+            // pages at the depth limit are copied as fetched, and what they link to is not fetched
+            Assert.Equal(Pages["/about.html"].Replace("ROOT/", Root), File.ReadAllText(Saved("/about.html")));
+            Assert.DoesNotContain("/deep.html", Requested);
+            // resources of the pages above the limit are fetched
+            Assert.True(File.Exists(Saved("/style.css")));
+            Assert.True(File.Exists(Saved("/js/app.js")));
+            // a resource already saved is not overwritten
+            Assert.Equal("saved before", File.ReadAllText(logo));
+            // a broken link is logged and the download goes on past it
+            Assert.Contains("missing.html is interrupted", Log.ToString());
+            Assert.True(Requested.IndexOf("/about.html") > Requested.IndexOf("/missing.html"));
+        }
     }
 }
