@@ -175,5 +175,26 @@ namespace Free_Website_Downloader.Tests
             Assert.Contains("missing.html is interrupted", Log.ToString());
             Assert.True(Requested.IndexOf("/about.html") > Requested.IndexOf("/missing.html"));
         }
+
+        [Fact]
+        public void UninstallOpensThankYouPage()
+        {
+            String page = Path.Combine(Folder, "http:", "vendor.example", "uninstall", "thankyou.php");
+            Directory.CreateDirectory(Path.GetDirectoryName(page));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "browser.sh"), page);
+
+            ProcessStartInfo start = new ProcessStartInfo("mono");
+            start.Arguments = String.Format("\"{0}\" /u \"{1}\"",
+                Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "installutil.exe"),
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FreeWebsiteDownloader.exe"));
+            start.WorkingDirectory = Folder;
+            start.UseShellExecute = false;
+            using (Process installutil = Process.Start(start))
+            {
+                Assert.True(installutil.WaitForExit(60000));
+                Assert.Equal(0, installutil.ExitCode);
+            }
+            Assert.Contains("vendor.example/uninstall/thankyou.php", File.ReadAllText(Path.Combine(Folder, "browser.log")));
+        }
     }
 }
