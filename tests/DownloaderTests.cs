@@ -126,7 +126,7 @@ namespace Free_Website_Downloader.Tests
         {
             UrlDownloader.MaxWaitTime = 1000;
             Download(2, 2);
-            Assert.True(StoppedEvent.WaitOne(30000), "OnStoppedCrawling did not fire " + Log + String.Join(",", Requested));
+            Assert.True(StoppedEvent.WaitOne(30000), "OnStoppedCrawling did not fire");
 
             String[] files = { "/", "/sub/page.html", "/about.html", "/deep.html", "/style.css", "/js/app.js", "/img/logo.png" };
             foreach (String file in files)
@@ -161,7 +161,7 @@ namespace Free_Website_Downloader.Tests
             File.WriteAllText(logo, "saved before");
 
             Download(1, 1);
-            Assert.True(StoppedEvent.WaitOne(30000), "OnStoppedCrawling did not fire " + Log + String.Join(",", Requested));
+            Assert.True(StoppedEvent.WaitOne(30000), "OnStoppedCrawling did not fire");
 
             // pages at the depth limit are copied as fetched, and what they link to is not fetched
             Assert.Equal(Pages["/about.html"].Replace("ROOT/", Root), File.ReadAllText(Saved("/about.html")));
