@@ -540,6 +540,8 @@ namespace Free_Website_Downloader
                                 }
                             }
                         }
+                        // frees the connection for every status, saved or not
+                        response.Close();
                         if (OnCrawlTaskFinished != null)
                         {
                             OnCrawlTaskFinished(CurrentTask);

@@ -15,14 +15,17 @@ namespace Free_Website_Downloader.Tests
 {
     public class DownloaderTests : IDisposable
     {
-        // Three pages reached by anchors above a deeper one, a stylesheet, a script, an image and a
-        // broken link. ROOT/ is replaced by the served address, so some links are absolute.
+        // Three pages reached by anchors above a deeper one, a stylesheet, a script, an image, a
+        // broken link, and a page answered with 203 linked twice, whose two responses would hold
+        // both connections to the host if left open. ROOT/ is replaced by the served address, so
+        // some links are absolute.
         static readonly Dictionary<String, String> Pages = new Dictionary<String, String>
         {
-            { "/", "<html><head><link rel=\"stylesheet\" href=\"style.css\"><script src=\"js/app.js\"></script></head><body><img src=\"img/logo.png\"><a href=\"sub/page.html\">sub</a><a href=\"missing.html\">missing</a><a href=\"ROOT/about.html\">about</a></body></html>" },
+            { "/", "<html><head><link rel=\"stylesheet\" href=\"style.css\"><script src=\"js/app.js\"></script></head><body><img src=\"img/logo.png\"><a href=\"cached.html?1\">c</a><a href=\"cached.html?2\">c</a><a href=\"sub/page.html\">sub</a><a href=\"missing.html\">missing</a><a href=\"ROOT/about.html\">about</a></body></html>" },
             { "/sub/page.html", "<html><body><a href=\"../deep.html\">deep</a></body></html>" },
             { "/about.html", "<html><body><a href=\"ROOT/\">home</a><img src=\"ROOT/img/logo.png\"></body></html>" },
             { "/deep.html", "<html><body>deep</body></html>" },
+            { "/cached.html", "<html><body>cached</body></html>" },
             { "/style.css", "body { color: black; }" },
             { "/js/app.js", "var x = 1;" },
             { "/img/logo.png", "not really a png" },
@@ -64,6 +67,8 @@ namespace Free_Website_Downloader.Tests
                     if (Pages.ContainsKey(path))
                     {
                         byte[] body = Encoding.UTF8.GetBytes(Pages[path].Replace("ROOT/", Root));
+                        if (path == "/cached.html")
+                            context.Response.StatusCode = 203;
                         context.Response.ContentType = path.EndsWith("/") || path.EndsWith(".html") ? "text/html" : "text/plain";
                         // a stated length, as from a server that sends a file, rather than chunks
                         context.Response.ContentLength64 = body.Length;
