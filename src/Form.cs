@@ -579,9 +579,9 @@ namespace Free_Website_Downloader
         }
 
         /// <summary>
-        /// Resolves a link against the page URL. Returns null when the link cannot be parsed or
-        /// would map outside the download folder, and callers skip null results. Relative links
-        /// such as "../x.png" are resolved against url.
+        /// Resolves a link against the page URL. Returns null when the link cannot be parsed, is
+        /// not http or https, or would map outside the download folder, and callers skip null
+        /// results. Relative links such as "../x.png" are resolved against url.
         /// </summary>
         public static Uri GetAbsoluteUrl(Uri url, String link)
         {
@@ -594,6 +594,9 @@ namespace Free_Website_Downloader
                 else
                     candidate = new Uri(url, link);
 
+                // mailto:, javascript: and other links that cannot be fetched are left as written
+                if (candidate.Scheme != Uri.UriSchemeHttp && candidate.Scheme != Uri.UriSchemeHttps)
+                    return null;
                 // only links that map to a file under the download folder are followed
                 GetAbsoluteLocation(BasePath, candidate);
                 absUrl = candidate;

@@ -121,6 +121,7 @@ namespace Free_Website_Downloader.Tests
             Assert.Equal(new Uri("http://h/x.png"), UrlDownloader.GetAbsoluteUrl(new Uri("http://h/a/page.html"), "../x.png"));
             Assert.Null(UrlDownloader.GetAbsoluteUrl(new Uri("http://h/a/page.html"), "http://[bad"));
             Assert.Null(UrlDownloader.GetAbsoluteUrl(new Uri("http://h/page.html"), "..%5c..%5cx"));
+            Assert.Null(UrlDownloader.GetAbsoluteUrl(new Uri("http://h/page.html"), "mailto:me@h.com"));
 
             String page = Path.Combine(Folder, "h", "a", "index.htm");
             Assert.Equal("../b.css", UrlDownloader.GetRelativeLocation(Folder, page, new Uri("http://h/b.css")));
