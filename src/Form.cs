@@ -149,7 +149,7 @@ namespace Free_Website_Downloader
       
         public Queue<CrawlTask> Tasks = new Queue<CrawlTask>();
 
-        Dummy Dummy = new Dummy();
+        Dummy TasksDummy = new Dummy();
         Dummy VisitedUrlDummy = new Dummy();
         Dummy StoppedThrDummy = new Dummy();
 
@@ -211,7 +211,7 @@ namespace Free_Website_Downloader
         {
             StopCrawling = true;
         //Clear the task queue
-            lock (Dummy)
+            lock (TasksDummy)
             {
                 Tasks.Clear();
             }
@@ -246,7 +246,7 @@ namespace Free_Website_Downloader
         {
             CrawlTask task = null;
             //lock the queue and pops a task
-            lock (Dummy)
+            lock (TasksDummy)
             {
                 if (Tasks.Count > 0)
                     task = Tasks.Dequeue();
@@ -263,7 +263,7 @@ namespace Free_Website_Downloader
                 {
                     if (!VisitedUrl.Contains(task.Url.ToString()) && task.Level <= Info.Level)
                     {
-                        lock (Dummy)
+                        lock (TasksDummy)
                         {
                             Tasks.Enqueue(task);
                         }
