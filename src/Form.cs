@@ -628,16 +628,16 @@ namespace Free_Website_Downloader
 
         public static String GetAbsoluteLocation(String baseDir, Uri url)
         {
-            String Path = "";
-            if (url.LocalPath.ToString().EndsWith("/"))
+            String path = "";
+            if (url.LocalPath.EndsWith("/"))
                 url = new Uri(String.Format("{0}://{1}{2}", url.Scheme, url.Host, url.LocalPath + "index.htm"));
 
-            Path = System.IO.Path.Combine(baseDir, url.Host, url.LocalPath.Trim(new char[] { '/' }).Replace('/', '\\'));
+            path = System.IO.Path.Combine(baseDir, url.Host, url.LocalPath.Trim(new char[] { '/' }).Replace('/', '\\'));
 
-            if (!IsUnderFolder(baseDir, Path))
+            if (!IsUnderFolder(baseDir, path))
                 throw new ArgumentException(String.Format("The URL {0} maps outside the download folder.", url));
 
-            return Path;
+            return path;
         }
 
         /// <summary>
