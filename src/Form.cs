@@ -618,10 +618,10 @@ namespace Free_Website_Downloader
             String relativePath = "";
 
             String destAbsLocation = GetAbsoluteLocation(baseDir, destUrl);
-            Uri curentFile = new Uri(currentFileLoc);
+            Uri currentFile = new Uri(currentFileLoc);
 
 
-            relativePath = curentFile.MakeRelativeUri(new Uri(destAbsLocation)).ToString();
+            relativePath = currentFile.MakeRelativeUri(new Uri(destAbsLocation)).ToString();
 
             return relativePath;
         }
